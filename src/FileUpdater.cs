@@ -573,6 +573,11 @@ namespace ATLauncher.Services
         }
       }
     }
+    private static bool IsTlsProtocolFailure(HttpRequestException error)
+    {
+      return (error.InnerException as WebException)?.Status
+          == WebExceptionStatus.SecureChannelFailure;
+    }
     private Tuple<EntityTagHeaderValue, Manifest> TryReadManifestCache()
     {
       try {
@@ -959,6 +964,19 @@ namespace ATLauncher.Services
         Replace(temporary, path);
       } finally {
         TryDelete(temporary);
+      }
+    }
+    /// <summary>
+    /// Objects are named by their SHA-256, so a download that does not hash to its name is deleted
+    /// rather than installed or resumed.
+    /// </summary>
+    private async Task DownloadAsync(ManifestFile file, string path, byte[] buffer,
+        Action<long> progress, CancellationToken token)
+    {
+      await DownloadPartAsync(file, path, buffer, progress, token).ConfigureAwait(false);
+      if (!HasContent(path, file, buffer, token)) {
+        TryDelete(path);
+        throw new InvalidDataException("Загруженный файл повреждён: " + file.Path);
       }
     }
     private async Task DownloadPartAsync(ManifestFile file, string part, byte[] buffer,
