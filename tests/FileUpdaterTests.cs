@@ -198,7 +198,7 @@ namespace ATLauncher.Tests
 
     [Theory]
     [InlineData("https://patch.test/files", "https://patch.test/files/")]
-    [InlineData("http://127.0.0.1:8089/files/", "http://127.0.0.1:8089/files/")]
+    [InlineData("http://127.0.0.1:8089/files", "http://127.0.0.1:8089/files/")]
     [InlineData("http://patch.test/files/", null)]
     [InlineData("https://patch.test/files/?key=1", null)]
     [InlineData("https://user@patch.test/files/", null)]
