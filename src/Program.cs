@@ -26,9 +26,10 @@ namespace ATLauncher
         bool applyChanges = !args.Contains("--check");
         Console.WriteLine("Установленная версия игры: "
             + (updater.ReadInstalledGameVersion()?.ToString() ?? "нет"));
-        int? revision = await updater.SynchronizeAsync(fullCheck, applyChanges,
+        Task<int?> Synchronize() => updater.SynchronizeAsync(fullCheck, applyChanges,
             () => Console.WriteLine("Применение изменений..."), new ConsoleProgress(),
-            CancellationToken.None).ConfigureAwait(false);
+            CancellationToken.None);
+        int? revision = await Synchronize().ConfigureAwait(false);
         // A newer launcher was staged: it takes the place of this one, and the game files are then
         // checked against the same manifest. A check only reports it.
         if (revision == null && updater.PendingLauncherHash != null && applyChanges) {
@@ -39,9 +40,7 @@ namespace ATLauncher
               FileUpdater.ResolvePath(folder, "ATLauncher.exe"),
               FileUpdater.ResolvePath(folder, FileUpdater.WorkFolder + "/ATLauncher.exe.old"));
           Console.WriteLine("Лаунчер обновлён.");
-          revision = await updater.SynchronizeAsync(fullCheck, applyChanges,
-              () => Console.WriteLine("Применение изменений..."), new ConsoleProgress(),
-              CancellationToken.None).ConfigureAwait(false);
+          revision = await Synchronize().ConfigureAwait(false);
         }
         Console.WriteLine(revision != null ? "Установлена ревизия " + revision + "."
             : updater.PendingLauncherHash != null ? "Ожидает установки новый лаунчер."
