@@ -73,9 +73,10 @@ namespace ATLauncher.Tests
     {
       string Entry(string path, byte[] bytes)
       {
-        File.WriteAllBytes(Path.Combine(repository, "objects", Hash(bytes)), bytes);
+        string hash = Hash(bytes);
+        File.WriteAllBytes(Path.Combine(repository, "objects", hash), bytes);
         return "{\"path\":\"" + path + "\",\"size\":" + bytes.Length + ",\"sha256\":\""
-            + Hash(bytes) + "\"}";
+            + hash + "\"}";
       }
       File.WriteAllText(Path.Combine(repository, "manifest.json"),
           "{\"schema\":1,\"revision\":" + revision
