@@ -25,8 +25,8 @@ namespace ATLauncher.Services
     internal const string UrlFile = "ATLauncher.update-url.txt";
     private const string DefaultRepository = "https://patch.example/public/patchmgr/Russia/files-v1/";
     /// <summary>
-    /// Must stay equal to the ".atlauncher-update" entry in LocalFolders. Manifest paths starting
-    /// with ".atlauncher-" are also rejected.
+    /// Listed in LocalFolders, so no manifest can manage it. Manifest paths starting with
+    /// ".atlauncher-" are also rejected.
     /// </summary>
     internal const string WorkFolder = ".atlauncher-update";
     private const int BufferSize = 64 * 1024;
@@ -46,7 +46,7 @@ namespace ATLauncher.Services
     private static readonly HashSet<string> LocalFolders = new HashSet<string>(
         StringComparer.OrdinalIgnoreCase)
     {
-      ".atlauncher-update",
+      WorkFolder,
       "Config",
       "CrashLogs",
       "Downloaded Patches",
@@ -59,7 +59,7 @@ namespace ATLauncher.Services
     private static readonly HashSet<string> LocalFiles = new HashSet<string>(
         StringComparer.OrdinalIgnoreCase)
     {
-      "version",
+      GameVersionFile,
       ".update-in-progress",
       ".htaccess",
       ".htpasswd",
